@@ -10,7 +10,7 @@ namespace AlneVik
 {
     internal class Program
     {
-		private static readonly TelegramBotClient bot = new TelegramBotClient("YOUR_BOT_TOKEN");
+		private static readonly TelegramBotClient bot = new TelegramBotClient(new TelegramBotClientOptions(Environment.GetEnvironmentVariable("BOT_TOKEN"), Environment.GetEnvironmentVariable("BOT_API_URL")));
 		public static Telegram.Bot.Types.Message message;
 		public static bool isAdmin = false;
 		public static bool[] isKick = new bool[2];
@@ -24,16 +24,14 @@ namespace AlneVik
 		private static void Main(string[] args)
 		{
 			bot.OnMessage+= Bot_OnMessage;
-			bot.SetWebhookAsync("", default(Telegram.Bot.Types.FileToSend?), 40, null,default(CancellationToken));
-			Telegram.Bot.Types.User me = bot.GetMeAsync(default(CancellationToken)).Result;
+			bot.SetWebhook("", default(Telegram.Bot.Types.InputFileStream), null, 40, null, cancellationToken: default(CancellationToken));
+			Telegram.Bot.Types.User me = bot.GetMe(default(CancellationToken)).Result;
 			Console.Title = me.Username;
-			bot.StartReceiving();
 			Console.ReadLine();
-			bot.StopReceiving();
 		}
-		private static async void Bot_OnMessage(object sender, MessageEventArgs e)
+		private static async System.Threading.Tasks.Task Bot_OnMessage(Telegram.Bot.Types.Message e, UpdateType type)
 		{
-			Telegram.Bot.Types.Message msg = e.Message;
+			Telegram.Bot.Types.Message msg = e;
 			message = msg;
 			isAdmin = msg.From != null && names.Contains(msg.From.Username);
 
@@ -43,7 +41,7 @@ namespace AlneVik
 			{
 				if (isNews[0]&&isAdmin)
 				{
-					await bot.PinChatMessageAsync(message.Chat.Id,message.MessageId,false,default(CancellationToken));
+					await bot.PinChatMessage(message.Chat.Id,message.MessageId,false,cancellationToken: default(CancellationToken));
 					Btn("Закреплено");
 					isNews[0] = false;
 					return;
@@ -55,7 +53,7 @@ namespace AlneVik
 			}
 			if (isKick[0] && isAdmin)
 			{
-			await bot.SendTextMessageAsync(message.Chat.Id, "Cейчас наставник: " + names[getIndex()]);
+			await bot.SendMessage(message.Chat.Id, "Cейчас наставник: " + names[getIndex()]);
 				for (int i = 0; i < courses.Length; i++)
 				{	
 					if(courses[i]==msg.Text && isKick[0])
@@ -78,7 +76,7 @@ namespace AlneVik
 			{
 				for (int i = 0; i < groupId.Length; i++)
 				{
-					await bot.SendTextMessageAsync(groupId[i], msg.Text);
+					await bot.SendMessage(groupId[i], msg.Text);
 				}
 				Btn("Сообщение успешно отправлено");
 				isNews[1] = false;
@@ -114,7 +112,7 @@ namespace AlneVik
 						Btn("вот она");
 						break;
 					case "публикация новости":
-						await bot.SendTextMessageAsync(message.Chat.Id, "Что закрепляем?");
+						await bot.SendMessage(message.Chat.Id, "Что закрепляем?");
 						isNews[0] = true;
 						break;
 					case "change leader":
@@ -123,7 +121,7 @@ namespace AlneVik
 						Btn(courses, "Где поменять?");
 						break;
 					case "отправить общее сообщение":
-						await bot.SendTextMessageAsync(message.Chat.Id, "Следующее сообщение будет отправленно во все группы из списка");
+						await bot.SendMessage(message.Chat.Id, "Следующее сообщение будет отправленно во все группы из списка");
 						isNews[1] = true;
 						break;
 					default:
@@ -145,14 +143,14 @@ namespace AlneVik
 			rkm.Keyboard = rows.ToArray();
 			rkm.OneTimeKeyboard = true;
 			rkm.ResizeKeyboard = true;
-			await bot.SendTextMessageAsync(message.Chat.Id, line, replyMarkup: rkm);
+			await bot.SendMessage(message.Chat.Id, line, replyMarkup: rkm);
 		}
 		public static async void Btn(string line,string btnName = "В начало")
 		{
-			ReplyKeyboardMarkup rkm = new ReplyKeyboardMarkup(new[] { new KeyboardButton(btnName)},false,false);
+			ReplyKeyboardMarkup rkm = new ReplyKeyboardMarkup(new[] { new KeyboardButton(btnName)});
 			rkm.OneTimeKeyboard = true;
 			rkm.ResizeKeyboard = true;
-			await bot.SendTextMessageAsync(message.Chat.Id, line, replyMarkup: rkm);
+			await bot.SendMessage(message.Chat.Id, line, replyMarkup: rkm);
 		}
 		public static int getIndex()
 		{
