@@ -33,7 +33,7 @@ namespace AlneVik
 		{
 			Telegram.Bot.Types.Message msg = e;
 			message = msg;
-			isAdmin = msg.From != null && names.Contains(msg.From.Username);
+			isAdmin = msg.From != null && names.Contains("@" + msg.From.Username);
 
 
 
