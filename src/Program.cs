@@ -111,6 +111,10 @@ namespace AlneVik
 					case "ссылки на другие ресурсы":
 						Btn("вот она");
 						break;
+					case "публикация новости" when !isAdmin:
+					case "change leader" when !isAdmin:
+					case "отправить общее сообщение" when !isAdmin:
+						break;
 					case "публикация новости":
 						await bot.SendMessage(message.Chat.Id, "Что закрепляем?");
 						isNews[0] = true;

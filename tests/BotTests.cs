@@ -78,6 +78,7 @@ public sealed class BotTests : IDisposable
 	[Fact]
 	public void ChangeLeader()
 	{
+		Say(6, "student", "change leader");
 		Say(5, Admin, "change leader", "chat 5: Где поменять? [C# | WebJS | GameDev | Android | ROBO]");
 		Say(5, Admin, "GameDev", "chat 5: Cейчас наставник: Наставник GameDev []", "chat 5: ID нового наставника: [В начало]");
 		Say(5, Admin, "@new_mentor", "chat 5: new leader successfuly set [В начало]");
@@ -87,6 +88,7 @@ public sealed class BotTests : IDisposable
 	[Fact]
 	public void PublishNewsPinsOnlyInGroups()
 	{
+		Say(6, "student", "Публикация новости");
 		Say(-5, Admin, "Публикация новости", "chat -5: Что закрепляем? []");
 		var post = Say(-5, Admin, "Новость");
 		Expect($"chat -5: pinned {post}", "chat -5: Закреплено [В начало]");
@@ -97,6 +99,7 @@ public sealed class BotTests : IDisposable
 	[Fact]
 	public void SendToAllGroups()
 	{
+		Say(6, "student", "Отправить общее сообщение");
 		Say(5, Admin, "Отправить общее сообщение", "chat 5: Следующее сообщение будет отправленно во все группы из списка []");
 		Say(5, Admin, "Всем привет", "chat -1000000000000: Всем привет []", "chat 5: Сообщение успешно отправлено [В начало]");
 	}
