@@ -74,6 +74,8 @@ namespace AlneVik
 			}
 			if (isNews[1] && isAdmin)
 			{
+				if (msg.Text == null)
+					return;
 				for (int i = 0; i < groupId.Length; i++)
 				{
 					await bot.SendMessage(groupId[i], msg.Text);

@@ -101,6 +101,7 @@ public sealed class BotTests : IDisposable
 	{
 		Say(6, "student", "Отправить общее сообщение");
 		Say(5, Admin, "Отправить общее сообщение", "chat 5: Следующее сообщение будет отправленно во все группы из списка []");
+		http.PostAsync($"say?chat=5&user={Admin}", null).Wait();
 		Say(5, Admin, "Всем привет", "chat -1000000000000: Всем привет []", "chat 5: Сообщение успешно отправлено [В начало]");
 	}
 }

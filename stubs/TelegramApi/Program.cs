@@ -1,5 +1,6 @@
 // A stand-in for Telegram's Bot API server: only the methods the bot calls, and POST /say, which
-// queues a user's message as an update. What the bot says is printed as `chat <id>: <text> [<buttons>]`.
+// queues a user's message as an update (without text, a message such as a photo). What the bot says
+// is printed as `chat <id>: <text> [<buttons>]`.
 using System.Text.Json.Nodes;
 
 var app = WebApplication.Create(args);
@@ -33,7 +34,7 @@ app.MapPost("/bot{token}/pinChatMessage", (JsonObject p) =>
 	Console.WriteLine($"chat {p["chat_id"]}: pinned {p["message_id"]}");
 	return Results.Ok(Ok(true));
 });
-app.MapPost("/say", (long chat, string user, string text) =>
+app.MapPost("/say", (long chat, string user, string text = null) =>
 {
 	lock (updates)
 	{
