@@ -50,6 +50,7 @@ namespace AlneVik
 			catch (Exception)
 			{
 				Btn("Запись может быть закреплена только в группе");
+				isNews[0] = false;
 			}
 			if (isKick[0] && isAdmin)
 			{
@@ -68,6 +69,8 @@ namespace AlneVik
 			}
 			if (isKick[1] && isAdmin)
 			{
+				if (msg.Text == null)
+					return;
 				names[kickIndex] = msg.Text;
 				Btn("new leader successfuly set");
 				isKick[1] = false;
