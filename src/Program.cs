@@ -24,8 +24,8 @@ namespace AlneVik
 		private static void Main(string[] args)
 		{
 			bot.OnMessage+= Bot_OnMessage;
-			bot.SetWebhook("", default(Telegram.Bot.Types.InputFileStream), null, 40, null, cancellationToken: default(CancellationToken));
-			Telegram.Bot.Types.User me = bot.GetMe(default(CancellationToken)).Result;
+			bot.SetWebhook("", maxConnections: 40);
+			Telegram.Bot.Types.User me = bot.GetMe().Result;
 			Console.Title = me.Username;
 			Console.ReadLine();
 		}
@@ -41,7 +41,7 @@ namespace AlneVik
 			{
 				if (isNews[0]&&isAdmin)
 				{
-					await bot.PinChatMessage(message.Chat.Id,message.MessageId,false,cancellationToken: default(CancellationToken));
+					await bot.PinChatMessage(message.Chat.Id,message.MessageId);
 					Btn("Закреплено");
 					isNews[0] = false;
 					return;
