@@ -29,9 +29,8 @@ namespace AlneVik
 			Console.Title = me.Username;
 			Console.ReadLine();
 		}
-		private static async System.Threading.Tasks.Task Bot_OnMessage(Telegram.Bot.Types.Message e, UpdateType type)
+		private static async System.Threading.Tasks.Task Bot_OnMessage(Telegram.Bot.Types.Message msg, UpdateType type)
 		{
-			Telegram.Bot.Types.Message msg = e;
 			message = msg;
 			isAdmin = msg.From != null && names.Contains("@" + msg.From.Username);
 
