@@ -2,8 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using Telegram.Bot;
-using Telegram.Bot.Args;
+using Telegram.Bot.Types;
 using Telegram.Bot.Types.Enums;
 using Telegram.Bot.Types.ReplyMarkups;
 namespace AlneVik
@@ -25,11 +26,11 @@ namespace AlneVik
 		{
 			bot.OnMessage+= Bot_OnMessage;
 			bot.SetWebhook("", maxConnections: 40);
-			Telegram.Bot.Types.User me = bot.GetMe().Result;
+			User me = bot.GetMe().Result;
 			Console.Title = me.Username;
 			Console.ReadLine();
 		}
-		private static async System.Threading.Tasks.Task Bot_OnMessage(Telegram.Bot.Types.Message msg, UpdateType type)
+		private static async Task Bot_OnMessage(Message msg, UpdateType type)
 		{
 			message = msg;
 			isAdmin = msg.From != null && names.Contains("@" + msg.From.Username);
